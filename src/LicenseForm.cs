@@ -1,0 +1,8 @@
+using System;
+using System.Windows.Forms;
+
+namespace PdfBatchPrinter
+{
+    // PLACEHOLDER (issue 7): to be replaced
+    public class LicenseForm : Form { }
+}
