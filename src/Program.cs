@@ -35,9 +35,11 @@ namespace PdfBatchPrinter
             f.Show();
             if (mode >= 0) ((PdfToolsForm)f).PrepareShot(mode);
             for (int i = 0; i < 20; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(25); }
-            using (Bitmap bmp = new Bitmap(f.Width, f.Height))
+            // Mono 的 DrawToBitmap 不画子控件，所以直接从屏幕上截下窗口的客户区
+            using (Bitmap bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
             {
-                f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                using (Graphics g = Graphics.FromImage(bmp))
+                    g.CopyFromScreen(f.PointToScreen(Point.Empty), Point.Empty, f.ClientSize);
                 bmp.Save(png, ImageFormat.Png);
             }
             f.Close();
