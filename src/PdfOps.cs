@@ -98,7 +98,7 @@ namespace PdfBatchPrinter
             try { return PdfReader.Open(path, mode); }
             catch (Exception ex)
             {
-                w = Path.GetFileName(path) + (ex.Message.ToLower().Contains("password") ? " 有打开密码，读不了" : " 打不开（可能已损坏）：" + ex.Message);
+                w = Path.GetFileName(path) + (ex.Message.ToLower().Contains("password") ? " 有打开密码，读不了" : " 打不开（文件损坏或不是 PDF）");
                 return null;
             }
         }
