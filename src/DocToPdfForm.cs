@@ -803,7 +803,7 @@ namespace PdfBatchPrinter
                         SetRowStatus(i, okP ? "已合成进 PDF" : "失败：" + err, okP ? Color.FromArgb(22, 140, 60) : UI.Red);
                     // The combined image PDF counts as one success, not one per image. For
                     // example, 5 images and 2 documents that all succeed give "成功 3".
-                    if (okP) { ok++; outs.Add(imgTarget); LogLine("图片 " + imgs.Count + " 张 → " + pgs + " 页：" + Path.GetFileName(imgTarget)); }
+                    if (okP) { ok++; outs.Add(imgTarget); LogLine("图片 " + imgs.Count + " 张 → " + pgs + " 页：" + Path.GetFileName(imgTarget)); if (err != "") LogLine("提示：" + err); }
                     else { fail++; LogLine("图片合成失败：" + err); }
                 }
 

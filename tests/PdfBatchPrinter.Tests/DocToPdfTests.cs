@@ -69,6 +69,7 @@ namespace PdfBatchPrinter.Tests
             Directory.CreateDirectory(src);
             Img(src, "a.png", 300, 200, ImageFormat.Png, 0);
             Img(src, "b.bmp", 200, 300, ImageFormat.Bmp, 0);
+            File.WriteAllText(Path.Combine(src, "x.png"), "不是图片");
             string c = Img(dir, "c.jpg", 400, 300, ImageFormat.Jpeg, 6);
             DocToPdfForm f = new DocToPdfForm();
             f.Show();
@@ -76,7 +77,7 @@ namespace PdfBatchPrinter.Tests
             {
                 f.AddPaths(new string[] { src, c });
                 List<string> files = (List<string>)F(f, "files");
-                Assert.Equal(3, files.Count);
+                Assert.Equal(4, files.Count);
                 ((ComboBox)F(f, "cbPaper")).SelectedIndex = 1;   // A4 横向
                 ((ComboBox)F(f, "cbPer")).SelectedIndex = 1;     // 每页 2 张
                 ((TextBox)F(f, "txtOut")).Text = outDir;
@@ -92,6 +93,7 @@ namespace PdfBatchPrinter.Tests
                 Assert.Contains("转换完成|转换完成：成功 1 项。", Pump.Boxes);
                 foreach (ListViewItem it in ((ListView)F(f, "lv")).Items)
                     Assert.Equal("已合成进 PDF", it.SubItems[3].Text);
+                Assert.Contains("提示：无法读取：x.png", ((TextBox)F(f, "txtLog")).Text);
 
                 // 清单里有 .docx：本机没有 Office / WPS，开始前就提示
                 string doc = Path.Combine(dir, "r.docx");
