@@ -88,10 +88,19 @@ namespace PdfBatchPrinter.Tests
                 Assert.Contains("成功 2 个", Pump.Boxes[0]);
                 Assert.Contains("今日剩余 2/3", quota.Text);
 
-                // 第四次：额度用完，问要不要解锁；答「否」就不打印
+                // 第四次：额度用完，问要不要解锁；授权窗口关掉后仍不打印
                 Quota.Take(); Quota.Take();
-                Pump.Answer(DialogResult.No);
-                start.PerformClick();
+                using (Timer t = new Timer())
+                {
+                    t.Interval = 100;
+                    t.Tick += delegate
+                    {
+                        foreach (Form o in Application.OpenForms) if (o is LicenseForm) { o.Close(); break; }
+                    };
+                    t.Start();
+                    Pump.Answer(DialogResult.Yes);                      // Mono 的消息框按钮不带 DialogResult，答不了「否」
+                    start.PerformClick();
+                }
                 Assert.Contains("今日额度已用完", Pump.Boxes[0]);
                 Assert.Single(Pump.Boxes);
                 Assert.True(start.Enabled);
@@ -147,7 +156,7 @@ namespace PdfBatchPrinter.Tests
                 t.Stop();
                 Assert.Contains("要继续进入「批量打印」窗口吗", Pump.Boxes[0]);
                 ListView lv = Get<ListView>(f, "lv");
-                Assert.Equal(1, lv.Items.Count);
+                Assert.Single(lv.Items);
                 Assert.StartsWith("合并-", lv.Items[0].SubItems[1].Text);
                 Assert.Equal("2 页", lv.Items[0].SubItems[2].Text);
                 Assert.Equal(dir, Path.GetDirectoryName(lv.Items[0].SubItems[3].Text));
