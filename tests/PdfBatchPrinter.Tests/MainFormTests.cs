@@ -88,19 +88,10 @@ namespace PdfBatchPrinter.Tests
                 Assert.Contains("成功 2 个", Pump.Boxes[0]);
                 Assert.Contains("今日剩余 2/3", quota.Text);
 
-                // 第四次：额度用完，问要不要解锁；授权窗口关掉后仍不打印
+                // 第四次：额度用完，问要不要解锁；答「否」就不打印
                 Quota.Take(); Quota.Take();
-                using (Timer t = new Timer())
-                {
-                    t.Interval = 100;
-                    t.Tick += delegate
-                    {
-                        foreach (Form o in Application.OpenForms) if (o is LicenseForm) { o.Close(); break; }
-                    };
-                    t.Start();
-                    Pump.Answer(DialogResult.Yes);                      // Mono 的消息框按钮不带 DialogResult，答不了「否」
-                    start.PerformClick();
-                }
+                Pump.Answer(DialogResult.No);
+                start.PerformClick();
                 Assert.Contains("今日额度已用完", Pump.Boxes[0]);
                 Assert.Single(Pump.Boxes);
                 Assert.True(start.Enabled);
@@ -135,6 +126,7 @@ namespace PdfBatchPrinter.Tests
             Quota.Reset();
             string dir = NewDir();
             string src = MakePdf(dir, "源.pdf", 2);
+            AppSettings.Set("pdftoolout", "");                          // 输出到源文件目录
             using (MainForm f = Open())
             using (Timer t = new Timer())
             {

@@ -19,7 +19,7 @@ namespace PdfBatchPrinter.Tests
         static DialogResult answer = DialogResult.OK;
         static System.Windows.Forms.Timer timer;
 
-        /// <summary>之后弹出的消息框一律点 answer 那个按钮（没有这个按钮就点第一个）。</summary>
+        /// <summary>之后弹出的消息框一律以 answer 关闭。</summary>
         public static void Answer(DialogResult r)
         {
             answer = r;
@@ -38,14 +38,8 @@ namespace PdfBatchPrinter.Tests
                 if (f.GetType().Name != "MessageBoxForm" || !f.Visible) continue;
                 FieldInfo fi = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                 Boxes.Add(f.Text + "|" + (fi == null ? "" : fi.GetValue(f)));
-                Button pick = null;
-                foreach (Control c in f.Controls)
-                {
-                    Button b = c as Button;
-                    if (b == null) continue;
-                    if (pick == null || b.DialogResult == answer) pick = b;
-                }
-                if (pick != null) pick.PerformClick();
+                // 模态框的 DialogResult 一设就关，MessageBox.Show 返回它
+                f.DialogResult = answer;
             }
         }
 
