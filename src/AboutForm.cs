@@ -31,6 +31,7 @@ namespace PdfBatchPrinter
             SideUi.Lbl(c, "更新", 14, 120, 96);
             txtUpd = SideUi.Box(c, 112, 120, 322, 72);
             txtUpd.ReadOnly = true;
+            txtUpd.TabStop = false;
             txtUpd.BorderStyle = BorderStyle.None;
             txtUpd.BackColor = UI.Card;
 

@@ -25,6 +25,7 @@ namespace PdfBatchPrinter
             SideUi.Lbl(cs, "机器码", 14, 66, 96);
             txtMc = SideUi.Box(cs, 112, 64, 220, 25);
             txtMc.ReadOnly = true;
+            txtMc.TabStop = false;
             btnCopy = SideUi.Btn(cs, "复制", 340, 62, 70, false);
             btnCopy.Click += delegate { Clipboard.SetText(Lic.MachineCode()); };
 
