@@ -541,6 +541,7 @@ namespace PdfBatchPrinter
             if (busy) return;
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.Title = "选择图片或 Word / Excel / PPT 文档（可多选）";
+            ofd.Multiselect = true;
             ofd.Filter =
                 "图片与 Office 文档|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.tif;*.tiff;" +
                 "*.doc;*.docx;*.docm;*.xls;*.xlsx;*.xlsm;*.ppt;*.pptx;*.pps;*.ppsx;*.rtf;*.csv;" +

@@ -43,7 +43,11 @@ namespace PdfBatchPrinter
                             gr.DrawImage(img, 0, 0, img.Width, img.Height);
                         }
                         if (exif && Array.IndexOf(img.PropertyIdList, 0x0112) >= 0)
-                            b.RotateFlip(Orient(img.GetPropertyItem(0x0112).Value[0]));
+                        {
+                            // GDI+ 给小端（06 00），Mono 按文件的字节序（MM 时 00 06）：1–8 只在其中一个字节
+                            byte[] o = img.GetPropertyItem(0x0112).Value;
+                            b.RotateFlip(Orient(o[0] | o[1]));
+                        }
                         // 没有分辨率的图片按 96 dpi 计
                         double dpi = img.HorizontalResolution > 0 ? img.HorizontalResolution : 96;
                         wPt = b.Width * 72 / dpi;

@@ -90,6 +90,7 @@ namespace PdfBatchPrinter
             {
                 PdfToolsForm f = new PdfToolsForm();
                 f.ShowDialog(this);
+                lblQuota.Text = Quota.StatusText();
                 AddPaths(f.ToBatch);
                 f.Dispose();
             };
@@ -97,6 +98,7 @@ namespace PdfBatchPrinter
             {
                 DocToPdfForm f = new DocToPdfForm();
                 f.ShowDialog(this);
+                lblQuota.Text = Quota.StatusText();
                 AddPaths(f.ToBatch);
                 f.Dispose();
             };
@@ -406,8 +408,13 @@ namespace PdfBatchPrinter
         /// <summary>一个 PDF 一个打印任务：每页按打印机页面约 200 dpi 渲染，等比放进页边距以内。</summary>
         private static void PrintOne(string path, string printer, out int pages)
         {
-            int n = PdfInfo.GetPageCount(path);
+            int n;
+            string why;
+            // 读不了的文件给中文原因，同「PDF 工具」
+            using (PdfSharp.Pdf.PdfDocument d = PdfOps.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import, out why))
+                n = d == null ? 0 : d.PageCount;
             pages = n;
+            if (why != "") throw new Exception(why);
             if (n <= 0) throw new Exception("读不出页数");
             int page = 0;
             string err = "";

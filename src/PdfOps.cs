@@ -80,7 +80,9 @@ namespace PdfBatchPrinter
                     w = "页码写法不对：「" + p0 + "」（应写成 1-3,5）";
                     return null;
                 }
-                if (b > n) past.Add(p0);
+                // 只记没取到的那部分：n = 4 时「4-5」记「5」，「6-8」整段记下
+                int c = Math.Max(a, n + 1);
+                if (b > n) past.Add(c == b ? b.ToString() : c + "-" + b);
                 for (int i = a; i <= b && i <= n; i++) got.Add(i - 1);
             }
             if (past.Count > 0) w = "超出共 " + n + " 页的页码已略过：" + string.Join(",", past.ToArray());
@@ -92,7 +94,7 @@ namespace PdfBatchPrinter
             return got;
         }
 
-        private static PdfDocument Open(string path, PdfDocumentOpenMode mode, out string w)
+        internal static PdfDocument Open(string path, PdfDocumentOpenMode mode, out string w)
         {
             w = "";
             try { return PdfReader.Open(path, mode); }

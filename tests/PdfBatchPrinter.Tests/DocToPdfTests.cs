@@ -38,8 +38,12 @@ namespace PdfBatchPrinter.Tests
             }
             byte[] j = ms.ToArray();
             if (orient == 0) { File.WriteAllBytes(p, j); return p; }
-            byte[] app = { 0xFF, 0xE1, 0, 34, 0x45, 0x78, 0x69, 0x66, 0, 0, 0x49, 0x49, 42, 0, 8, 0, 0, 0,
-                           1, 0, 0x12, 1, 3, 0, 1, 0, 0, 0, (byte)orient, 0, 0, 0, 0, 0, 0, 0 };
+            byte[] app = orient > 0
+                ? new byte[] { 0xFF, 0xE1, 0, 34, 0x45, 0x78, 0x69, 0x66, 0, 0, 0x49, 0x49, 42, 0, 8, 0, 0, 0,
+                               1, 0, 0x12, 1, 3, 0, 1, 0, 0, 0, (byte)orient, 0, 0, 0, 0, 0, 0, 0 }
+                // orient < 0：同一块 EXIF 写成大端（MM），值在第二个字节
+                : new byte[] { 0xFF, 0xE1, 0, 34, 0x45, 0x78, 0x69, 0x66, 0, 0, 0x4D, 0x4D, 0, 42, 0, 0, 0, 8,
+                               0, 1, 1, 0x12, 0, 3, 0, 0, 0, 1, 0, (byte)-orient, 0, 0, 0, 0, 0, 0 };
             using (FileStream fs = File.Create(p))
             {
                 fs.Write(j, 0, 2);
@@ -146,21 +150,26 @@ namespace PdfBatchPrinter.Tests
         public void ExifRotatedPhotoLandsUpright()
         {
             string dir = NewDir(), t = Path.Combine(dir, "t.pdf");
-            // 手机横拿拍的照片：像素 400 × 200，EXIF 6 = 顺时针转 90° 才正
-            string p = Img(dir, "phone.jpg", 400, 200, ImageFormat.Jpeg, 6);
+            // 手机横拿拍的照片：像素 400 × 200，EXIF 6 = 顺时针转 90° 才正；小端（II）、大端（MM）各一张
+            string p = null;
             int pages; string err;
-            Assert.True(ImagePdf.BuildStatic(new List<string> { p }, true, false, 1, 0, 90, true, t, out pages, out err));
-            PdfPage pg = Open(t).Pages[0];
-            Assert.Equal(2, pg.Height.Point / pg.Width.Point, 2);
-            // 存进 PDF 的 JPEG：原来的上半（红）转到了右边
-            PdfDictionary xo = pg.Resources.Elements.GetDictionary("/XObject");
-            byte[] jpg = null;
-            foreach (PdfItem it in xo.Elements.Values) jpg = ((PdfDictionary)((PdfReference)it).Value).Stream.Value;
-            using (Bitmap b = new Bitmap(new MemoryStream(jpg)))
+            PdfPage pg;
+            foreach (int orient in new[] { 6, -6 })
             {
-                Assert.Equal(200, b.Width);
-                Assert.True(b.GetPixel(b.Width - 10, 200).R > 200);
-                Assert.True(b.GetPixel(10, 200).B > 200);
+                p = Img(dir, "phone" + orient + ".jpg", 400, 200, ImageFormat.Jpeg, orient);
+                Assert.True(ImagePdf.BuildStatic(new List<string> { p }, true, false, 1, 0, 90, true, t, out pages, out err));
+                pg = Open(t).Pages[0];
+                Assert.Equal(2, pg.Height.Point / pg.Width.Point, 2);
+                // 存进 PDF 的 JPEG：原来的上半（红）转到了右边
+                PdfDictionary xo = pg.Resources.Elements.GetDictionary("/XObject");
+                byte[] jpg = null;
+                foreach (PdfItem it in xo.Elements.Values) jpg = ((PdfDictionary)((PdfReference)it).Value).Stream.Value;
+                using (Bitmap b = new Bitmap(new MemoryStream(jpg)))
+                {
+                    Assert.Equal(200, b.Width);
+                    Assert.True(b.GetPixel(b.Width - 10, 200).R > 200);
+                    Assert.True(b.GetPixel(10, 200).B > 200);
+                }
             }
             // 不勾 EXIF：原样横放
             Assert.True(ImagePdf.BuildStatic(new List<string> { p }, true, false, 1, 0, 90, false, t, out pages, out err));

@@ -210,7 +210,10 @@ namespace PdfBatchPrinter.Tests
             Assert.Equal(o, PdfOps.Unique(o));
             Assert.True(PdfOps.Extract(a, " 4 - 9 ", o, out w));
             Assert.Equal("540,550", Heights(o));
-            Assert.Contains("4-9", w);
+            Assert.EndsWith("：6-9", w);
+            // 只记没取到的：一段的后半、整段
+            Assert.True(PdfOps.Extract(a, "2,4-6,7-8", o, out w));
+            Assert.EndsWith("：6,7-8", w);
             File.WriteAllText(Path.Combine(dir, "o(1).pdf"), "");
             Assert.Equal(Path.Combine(dir, "o(2).pdf"), PdfOps.Unique(o));
         }
