@@ -7,6 +7,8 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 
 namespace PdfBatchPrinter
 {
@@ -411,7 +413,7 @@ namespace PdfBatchPrinter
             int n;
             string why;
             // 读不了的文件给中文原因，同「PDF 工具」
-            using (PdfSharp.Pdf.PdfDocument d = PdfOps.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import, out why))
+            using (PdfDocument d = PdfOps.Open(path, PdfDocumentOpenMode.Import, out why))
                 n = d == null ? 0 : d.PageCount;
             pages = n;
             if (why != "") throw new Exception(why);
