@@ -650,8 +650,9 @@ namespace PdfBatchPrinter
         private void LogLine(string s)
         {
             // Calls from the worker thread are re-posted to the UI thread. Lines are prepended, so
-            // the newest is on top.
-            if (InvokeRequired) { BeginInvoke((MethodInvoker)delegate { LogLine(s); }); return; }
+            // the newest is on top. Once the window is closed mid-run, there is nothing to post to
+            // and the line is dropped.
+            if (InvokeRequired) { try { BeginInvoke((MethodInvoker)delegate { LogLine(s); }); } catch (InvalidOperationException) { } return; }
             // This prefix must match the placeholder text set in the constructor, so that the
             // first real line clears it.
             if (txtLog.Text.StartsWith("（处理过程")) txtLog.Text = "";
@@ -972,10 +973,11 @@ namespace PdfBatchPrinter
                     LogLine("出错：" + ex.Message);
                 }
                 // Finish is queued onto the UI thread with BeginInvoke, so it runs after the
-                // LogLine calls already queued from this thread.
+                // LogLine calls already queued from this thread. A window closed mid-run gets no
+                // Finish.
                 List<string> o2 = outs;
                 int fc = fail;
-                BeginInvoke((MethodInvoker)delegate { Finish(o2, fc); });
+                try { BeginInvoke((MethodInvoker)delegate { Finish(o2, fc); }); } catch (InvalidOperationException) { }
             });
             // The worker runs in STA. Being a background thread, it does not keep the process
             // alive if the window and app close mid-run.

@@ -159,6 +159,7 @@ namespace PdfBatchPrinter
             };
             lv.DragDrop += delegate(object s, DragEventArgs e)
             {
+                if (busy) return;
                 string[] paths = (string[])e.Data.GetData(DataFormats.FileDrop);
                 AddPaths(paths);
             };
@@ -512,8 +513,8 @@ namespace PdfBatchPrinter
         private void LogLine(string s)
         {
             // Worker threads marshal to the UI thread. BeginInvoke does not block the conversion
-            // loop.
-            if (this.InvokeRequired) { this.BeginInvoke(new MethodInvoker(delegate { LogLine(s); })); return; }
+            // loop. Once the form is closed mid-run, the line is dropped.
+            if (this.InvokeRequired) { try { this.BeginInvoke(new MethodInvoker(delegate { LogLine(s); })); } catch (InvalidOperationException) { } return; }
             // This clears the placeholder text set in the constructor. The prefix must match that
             // text.
             if (txtLog.Text.StartsWith("（处理过程")) txtLog.Text = "";
@@ -527,7 +528,7 @@ namespace PdfBatchPrinter
 
         private void SetRowStatus(int i, string text, Color color)
         {
-            if (this.InvokeRequired) { this.BeginInvoke(new MethodInvoker(delegate { SetRowStatus(i, text, color); })); return; }
+            if (this.InvokeRequired) { try { this.BeginInvoke(new MethodInvoker(delegate { SetRowStatus(i, text, color); })); } catch (InvalidOperationException) { } return; }
             // Late status updates for rows that no longer exist are ignored.
             if (i < 0 || i >= lv.Items.Count) return;
             lv.Items[i].SubItems[3].Text = text;
@@ -838,10 +839,11 @@ namespace PdfBatchPrinter
                 }
 
                 // Results are copied into locals for the closure. FinishConvert runs on the UI
-                // thread through BeginInvoke, because it touches controls.
+                // thread through BeginInvoke, because it touches controls; a form closed mid-run
+                // gets none.
                 int oK = ok, fK = fail;
                 List<string> okList = outs;
-                this.BeginInvoke(new MethodInvoker(delegate { FinishConvert(oK, fK, okList); }));
+                try { this.BeginInvoke(new MethodInvoker(delegate { FinishConvert(oK, fK, okList); })); } catch (InvalidOperationException) { }
             });
             // The worker is set to STA before Start, since SetApartmentState cannot change a
             // started thread. OfficeConv drives the local Office / WPS from this thread, and that

@@ -78,8 +78,7 @@ namespace PdfBatchPrinter
         public static bool Check()
         {
             // These flags are written from the background thread. A failed check leaves HasNew and
-            // LatestVer at their earlier values.
-            Checked = true;
+            // LatestVer at their earlier values. Checked is set only once the reply is in.
             Failed = false;
             try
             {
@@ -107,6 +106,7 @@ namespace PdfBatchPrinter
                 Failed = true;
                 return false;
             }
+            finally { Checked = true; }
         }
 
         // ---------- 开放状态 ----------

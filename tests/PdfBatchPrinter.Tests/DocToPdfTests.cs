@@ -87,6 +87,11 @@ namespace PdfBatchPrinter.Tests
                 ((TextBox)F(f, "txtOut")).Text = outDir;
                 Pump.Answer(DialogResult.OK);
                 ((Button)F(f, "btnStart")).PerformClick();
+                // 转换中拖进来的文件不进清单，图片设置也不解锁
+                typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(F(f, "lv"), new object[] {
+                    new DragEventArgs(new DataObject(DataFormats.FileDrop, new string[] { Img(dir, "d.png", 50, 50, ImageFormat.Png, 0) }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+                Assert.Equal(4, files.Count);
+                Assert.False(((ComboBox)F(f, "cbPaper")).Enabled);
                 Pump.Until(delegate { return !(bool)F(f, "busy"); }, 60);
                 string[] pdfs = Directory.GetFiles(outDir, "图片合成-*.pdf");
                 Assert.Single(pdfs);

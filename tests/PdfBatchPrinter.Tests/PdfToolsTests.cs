@@ -189,6 +189,29 @@ namespace PdfBatchPrinter.Tests
                 Pump.Until(delegate { return F<PreviewBox>(f, "pvBox").Image != null; }, 10);
                 AssertStamped(F<PreviewBox>(f, "pvBox").Image);
             }
+
+            // 处理中关掉窗口：后台照样把水印加完
+            string big = Make(dir, "big.pdf", 2000, 400);
+            Quota.Reset();
+            PdfToolsForm g2 = new PdfToolsForm();
+            g2.Show();
+            g2.AddPaths(new[] { big });
+            F<TextBox>(g2, "txtOut").Text = dir;
+            F<CheckBox>(g2, "chkMark").Checked = true;
+            F<Button>(g2, "btnStart").PerformClick();
+            g2.Close();
+            g2.Dispose();
+            Pump.Until(delegate
+            {
+                string[] m = Directory.GetFiles(dir, "合并-*.pdf");
+                try
+                {
+                    using (IDocReader d = DocLib.Instance.GetDocReader(m[0], new PageDimensions(1.0)))
+                    using (IPageReader p = d.GetPageReader(0))
+                        return p.GetText().Replace(" ", "").Contains("内部资料");
+                }
+                catch { return false; }
+            }, 30);
         }
 
         [Fact]
