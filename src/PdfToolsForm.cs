@@ -780,7 +780,7 @@ namespace PdfBatchPrinter
                 }
                 ListViewItem it = new ListViewItem(new string[] { (i + 1).ToString(), Path.GetFileName(files[i]),
                     pages > 0 ? pages + " 页" : "?", size, files[i] });
-                if (mixed) it.SubItems[3].ForeColor = System.Drawing.Color.FromArgb(200, 60, 40);
+                if (mixed) it.SubItems[3].ForeColor = Color.FromArgb(200, 60, 40);
                 lv.Items.Add(it);
             }
             lv.EndUpdate();
@@ -834,8 +834,8 @@ namespace PdfBatchPrinter
                 MessageBox.Show(this, mode == 2 ? "请填写要提取的页码，例如 1-3,5。" : "请填写要删除的页码，例如 3,7-9。", "提示");
                 return;
             }
-            // The password is trimmed both here and at 802. Leading and trailing spaces neither
-            // count toward the 4 characters nor become part of the password.
+            // The password is trimmed both here and where pwd is read below. Leading and trailing
+            // spaces neither count toward the 4 characters nor become part of the password.
             if (mode == 5 && txtPwd.Text.Trim().Length < 4)
             { MessageBox.Show(this, "请给 PDF 设一个至少 4 位的打开密码。", "提示"); return; }
 
@@ -975,9 +975,7 @@ namespace PdfBatchPrinter
                 // Finish is queued onto the UI thread with BeginInvoke, so it runs after the
                 // LogLine calls already queued from this thread. A window closed mid-run gets no
                 // Finish.
-                List<string> o2 = outs;
-                int fc = fail;
-                try { BeginInvoke((MethodInvoker)delegate { Finish(o2, fc); }); } catch (InvalidOperationException) { }
+                try { BeginInvoke((MethodInvoker)delegate { Finish(outs, fail); }); } catch (InvalidOperationException) { }
             });
             // The worker runs in STA. Being a background thread, it does not keep the process
             // alive if the window and app close mid-run.
