@@ -765,7 +765,6 @@ namespace PdfBatchPrinter
             // because every edit path returns early while busy is set. SetRowStatus relies on that
             // match.
             List<string> src = new List<string>(files);
-            string dir = outDir;
             // 在 UI 线程把图片合成参数取出来，子线程里只拿结果 —— ComboBox / NumericUpDown 不应在非 UI 线程里读写
             string paperOpt = cbPaper.SelectedItem == null ? "A4 纵向" : cbPaper.SelectedItem.ToString();
             // These options are matched on the display text of the items added to cbPaper.
@@ -774,10 +773,10 @@ namespace PdfBatchPrinter
             bool landscape = paperOpt == "A4 横向";
             // The mapping goes by index: 0 gives 1 per page, 1 gives 2, and 2 gives 4. It must
             // follow the item order of cbPer.
-            int perV = cbPer.SelectedIndex == 1 ? 2 : (cbPer.SelectedIndex == 2 ? 4 : 1);
+            int perPage = cbPer.SelectedIndex == 1 ? 2 : (cbPer.SelectedIndex == 2 ? 4 : 1);
             double marginMm = (double)numImgMargin.Value;
-            int qV = (int)numImgQ.Value;
-            bool exifV = chkExif.Checked;
+            int quality = (int)numImgQ.Value;
+            bool exif = chkExif.Checked;
             Thread th = new Thread(delegate ()
             {
                 List<string> outs = new List<string>();
@@ -791,7 +790,7 @@ namespace PdfBatchPrinter
                     // With no output folder, the combined image PDF goes to the folder of the
                     // first image in list order. If the folder cannot be created, it falls back to
                     // that same folder.
-                    string imgDir = dir == "" ? Path.GetDirectoryName(imgs[0]) : dir;
+                    string imgDir = outDir == "" ? Path.GetDirectoryName(imgs[0]) : outDir;
                     if (!Directory.Exists(imgDir)) { try { Directory.CreateDirectory(imgDir); } catch { imgDir = Path.GetDirectoryName(imgs[0]); } }
                     // The image PDF is named by the time to the second. It does not go through
                     // TargetPath's (1)(2) numbering.
@@ -799,10 +798,10 @@ namespace PdfBatchPrinter
                     for (int i = 0; i < src.Count; i++) if (IsImg(src[i])) SetRowStatus(i, "合成中…", Color.FromArgb(180, 120, 20));
                     int pgs = 0; string err = "";
                     bool okP = false;
-                    try { okP = ImagePdf.BuildStatic(imgs, follow, landscape, perV, marginMm, qV, exifV, imgTarget, out pgs, out err); }
+                    try { okP = ImagePdf.Build(imgs, follow, landscape, perPage, marginMm, quality, exif, imgTarget, out pgs, out err); }
                     catch (Exception ex) { okP = false; err = ex.Message; }
                     for (int i = 0; i < src.Count; i++) if (IsImg(src[i]))
-                        SetRowStatus(i, okP ? "已合成进 PDF" : "失败：" + err, okP ? Color.FromArgb(22, 140, 60) : UI.Red);
+                        SetRowStatus(i, okP ? "已合成进 PDF" : "失败：" + err, okP ? UI.Green : UI.Red);
                     // The combined image PDF counts as one success, not one per image. For
                     // example, 5 images and 2 documents that all succeed give "成功 3".
                     if (okP) { ok++; outs.Add(imgTarget); LogLine("图片 " + imgs.Count + " 张 → " + pgs + " 页：" + Path.GetFileName(imgTarget)); if (err != "") LogLine("提示：" + err); }
@@ -819,7 +818,7 @@ namespace PdfBatchPrinter
                     // The target is computed right before each document is converted, and the
                     // retry reuses it. Outputs written earlier in this run already exist by then,
                     // so they get the (1)(2) suffix instead of being overwritten.
-                    string target = TargetPath(f, dir), rerr = "";
+                    string target = TargetPath(f, outDir), rerr = "";
                     bool ok1 = false;
                     // There are at most two attempts, with a 500 ms pause after each failed one.
                     // The exception text becomes the error shown in the row.
@@ -832,18 +831,15 @@ namespace PdfBatchPrinter
                     if (ok1)
                     {
                         ok++; outs.Add(target);
-                        SetRowStatus(i, "已生成 PDF", Color.FromArgb(22, 140, 60));
+                        SetRowStatus(i, "已生成 PDF", UI.Green);
                         LogLine("成功 " + Path.GetFileName(f) + " → " + Path.GetFileName(target));
                     }
                     else { fail++; SetRowStatus(i, "失败：" + rerr, UI.Red); LogLine("失败 " + Path.GetFileName(f) + "：" + rerr); }
                 }
 
-                // Results are copied into locals for the closure. FinishConvert runs on the UI
-                // thread through BeginInvoke, because it touches controls; a form closed mid-run
-                // gets none.
-                int oK = ok, fK = fail;
-                List<string> okList = outs;
-                try { this.BeginInvoke(new MethodInvoker(delegate { FinishConvert(oK, fK, okList); })); } catch (InvalidOperationException) { }
+                // FinishConvert runs on the UI thread through BeginInvoke, because it touches
+                // controls; a form closed mid-run gets none.
+                try { this.BeginInvoke(new MethodInvoker(delegate { FinishConvert(ok, fail, outs); })); } catch (InvalidOperationException) { }
             });
             // The worker is set to STA before Start, since SetApartmentState cannot change a
             // started thread. OfficeConv drives the local Office / WPS from this thread, and that

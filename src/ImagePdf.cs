@@ -13,7 +13,7 @@ namespace PdfBatchPrinter
     /// </summary>
     public static class ImagePdf
     {
-        public static bool BuildStatic(List<string> imgs, bool follow, bool landscape, int perPage, double marginMm, int quality, bool exif, string target, out int pages, out string err)
+        public static bool Build(List<string> imgs, bool follow, bool landscape, int perPage, double marginMm, int quality, bool exif, string target, out int pages, out string err)
         {
             pages = 0;
             err = "";

@@ -128,21 +128,21 @@ namespace PdfBatchPrinter.Tests
             for (int i = 0; i < 5; i++) five.Add(Img(dir, i + ".png", 300, 100, ImageFormat.Png, 0));
             int pages; string err;
 
-            Assert.True(ImagePdf.BuildStatic(five, false, false, 4, 6, 88, true, t, out pages, out err));
+            Assert.True(ImagePdf.Build(five, false, false, 4, 6, 88, true, t, out pages, out err));
             Assert.Equal(2, pages);
             PdfDocument d = Open(t);
             Assert.Equal(2, d.PageCount);
             Assert.Equal(595, d.Pages[1].Width.Point, 0);
             Assert.Equal(842, d.Pages[1].Height.Point, 0);
 
-            Assert.True(ImagePdf.BuildStatic(five, false, true, 1, 6, 88, true, t, out pages, out err));
+            Assert.True(ImagePdf.Build(five, false, true, 1, 6, 88, true, t, out pages, out err));
             Assert.Equal(5, pages);
             d = Open(t);
             Assert.True(d.Pages[0].Width.Point > d.Pages[0].Height.Point);
 
             // 跟随图片尺寸：每页就是图片的大小（96 dpi → 0.75 pt / px），方向、每页张数不起作用
             string tall = Img(dir, "tall.gif", 100, 400, ImageFormat.Gif, 0);
-            Assert.True(ImagePdf.BuildStatic(new List<string> { five[0], tall }, true, true, 4, 0, 88, true, t, out pages, out err));
+            Assert.True(ImagePdf.Build(new List<string> { five[0], tall }, true, true, 4, 0, 88, true, t, out pages, out err));
             d = Open(t);
             Assert.Equal(2, d.PageCount);
             Assert.Equal(225, d.Pages[0].Width.Point, 0);
@@ -162,7 +162,7 @@ namespace PdfBatchPrinter.Tests
             foreach (int orient in new[] { 6, -6 })
             {
                 p = Img(dir, "phone" + orient + ".jpg", 400, 200, ImageFormat.Jpeg, orient);
-                Assert.True(ImagePdf.BuildStatic(new List<string> { p }, true, false, 1, 0, 90, true, t, out pages, out err));
+                Assert.True(ImagePdf.Build(new List<string> { p }, true, false, 1, 0, 90, true, t, out pages, out err));
                 pg = Open(t).Pages[0];
                 Assert.Equal(2, pg.Height.Point / pg.Width.Point, 2);
                 // 存进 PDF 的 JPEG：原来的上半（红）转到了右边
@@ -177,7 +177,7 @@ namespace PdfBatchPrinter.Tests
                 }
             }
             // 不勾 EXIF：原样横放
-            Assert.True(ImagePdf.BuildStatic(new List<string> { p }, true, false, 1, 0, 90, false, t, out pages, out err));
+            Assert.True(ImagePdf.Build(new List<string> { p }, true, false, 1, 0, 90, false, t, out pages, out err));
             pg = Open(t).Pages[0];
             Assert.Equal(2, pg.Width.Point / pg.Height.Point, 2);
         }
@@ -190,15 +190,15 @@ namespace PdfBatchPrinter.Tests
             string fake = Path.Combine(dir, "fake.jpg");
             File.WriteAllText(fake, "not an image");
             int pages; string err;
-            Assert.True(ImagePdf.BuildStatic(new List<string> { fake, good }, false, false, 2, 6, 88, true, t, out pages, out err));
+            Assert.True(ImagePdf.Build(new List<string> { fake, good }, false, false, 2, 6, 88, true, t, out pages, out err));
             Assert.Equal(1, pages);
             Assert.Contains("fake.jpg", err);
             Assert.Equal(1, Open(t).PageCount);
 
-            Assert.False(ImagePdf.BuildStatic(new List<string> { fake }, false, false, 1, 6, 88, true, t, out pages, out err));
+            Assert.False(ImagePdf.Build(new List<string> { fake }, false, false, 1, 6, 88, true, t, out pages, out err));
             Assert.Contains("fake.jpg", err);
             string bad = Path.Combine(dir, "no", "such", "x.pdf");
-            Assert.False(ImagePdf.BuildStatic(new List<string> { good }, false, false, 1, 6, 88, true, bad, out pages, out err));
+            Assert.False(ImagePdf.Build(new List<string> { good }, false, false, 1, 6, 88, true, bad, out pages, out err));
             Assert.NotEqual("", err);
         }
 
